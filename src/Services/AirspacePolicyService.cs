@@ -21,7 +21,7 @@ namespace AirTerritories.Services
 {
     public static class AirspacePolicyService
     {
-        public static AirspaceEvaluationResult EvaluateRoute(int fromTile, int toTile, bool consumeNeutralPermit)
+        public static AirspaceEvaluationResult EvaluateRoute(int fromTile, int toTile, bool applyPenalty = false)
         {
             // Returned unfilled when a tile is invalid or no faction manager exists.
             AirspaceEvaluationResult result = new AirspaceEvaluationResult();
@@ -90,9 +90,9 @@ namespace AirTerritories.Services
                     else
                     {
                         result.neutralPermitFactionIds.Add(faction.loadID);
-                        // With consumeNeutralPermit false, the evaluation only reads permits and
-                        // changes no permit state.
-                        if (consumeNeutralPermit)
+                        // With applyPenalty false, the evaluation only reads permits and changes
+                        // no permit state.
+                        if (applyPenalty)
                         {
                             neutralPermitCandidates.Add(faction.loadID);
                         }
@@ -113,7 +113,7 @@ namespace AirTerritories.Services
 
             // Permits are spent only after the whole path is scanned, so a faction seen early on
             // the route still counts as permitted on later tiles.
-            if (consumeNeutralPermit && comp != null)
+            if (applyPenalty && comp != null)
             {
                 foreach (int factionId in neutralPermitCandidates)
                 {
