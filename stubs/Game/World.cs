@@ -212,7 +212,7 @@ namespace RimWorld
     {
         public Faction other;
         public int baseGoodwill;
-        public FactionRelationKind kind;
+        public FactionRelationKind kind = FactionRelationKind.Neutral;
     }
 
     public class Faction
