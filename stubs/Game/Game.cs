@@ -90,7 +90,6 @@ namespace Verse
             new Thing(ThingDefOf.Silver, 300).SpawnOn(map);
             new Thing(ThingDefOf.Silver, 200).SpawnOn(map);
             var negotiator = new Pawn("Ada", player);
-            negotiator.skills.GetSkill(SkillDefOf.Social);
             negotiator.inventory.innerContainer.TryAdd(new Thing(ThingDefOf.Silver, 100));
             negotiator.SpawnOn(map);
             var mute = new Pawn("Bram", player);
