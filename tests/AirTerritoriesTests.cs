@@ -254,6 +254,11 @@ namespace AirTerritories.Tests
             CaravanShuttleUtility.LaunchShuttle(caravan, new PlanetTile(route[0]));
             Assert.Equal(route[0], caravan.Tile.tileId);
             Assert.Single(game.letterStack.letters);
+
+            caravan.Shuttle.Faction = Faction.OfPlayer;
+            CaravanShuttleUtility.LaunchShuttle(caravan, new PlanetTile(to, 1));
+            Assert.Equal(new PlanetTile(to, 1), caravan.Tile);
+            Assert.Single(game.letterStack.letters);
         }
 
         [Fact]

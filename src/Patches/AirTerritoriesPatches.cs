@@ -198,13 +198,16 @@ namespace AirTerritories.Patches
     public static class Patch_CaravanLaunchShuttle
     {
         /// <summary>
-        /// Covers shuttles launched from a caravan, and only those owned by the player; this path
-        /// has no layer check.
+        /// Covers shuttles launched from a caravan, and only those owned by the player, within
+        /// the caravan's layer.
         /// </summary>
         private static void Prefix(Caravan caravan, ref PlanetTile destinationTile)
         {
             Building_PassengerShuttle shuttle = caravan?.Shuttle;
             if (caravan == null || shuttle == null || shuttle.Faction != Faction.OfPlayer)
+                return;
+
+            if (destinationTile.Layer != caravan.Tile.Layer)
                 return;
 
             var eval = AirspacePolicyService.EvaluateRoute(caravan.Tile.tileId, destinationTile.tileId, applyPenalty: true);
