@@ -97,16 +97,25 @@ namespace AirTerritories.Services
                 {
                     // Looks for a static class, which reflection reports as abstract and sealed,
                     // whose name contains "TemporaryCamp". It then looks for a public static
-                    // method with "Create" in its name and at least one parameter, and calls that
-                    // method with the tile as its only argument.
-                    System.Type type = asm.GetTypes().FirstOrDefault(t => t != null && t.Name.Contains("TemporaryCamp") && t.IsAbstract && t.IsSealed);
+                    // method with "Create" in its name and one parameter, and calls that
+                    // method with the tile as its argument.
+                    System.Type[] types;
+                    try
+                    {
+                        types = asm.GetTypes();
+                    }
+                    catch (System.Reflection.ReflectionTypeLoadException e)
+                    {
+                        types = e.Types;
+                    }
+                    System.Type type = types.FirstOrDefault(t => t != null && t.Name.Contains("TemporaryCamp") && t.IsAbstract && t.IsSealed);
                     if (type == null)
                     {
                         continue;
                     }
 
                     System.Reflection.MethodInfo method = type.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
-                        .FirstOrDefault(m => m.Name.Contains("Create") && m.GetParameters().Length != 0);
+                        .FirstOrDefault(m => m.Name.Contains("Create") && m.GetParameters().Length == 1);
                     if (method == null)
                     {
                         continue;
