@@ -33,7 +33,7 @@ namespace AirTerritories.Patches
             {
                 // PatchAll applies every HarmonyPatch class in this assembly; any exception is
                 // logged instead of escaping the static constructor.
-                new Harmony("AirTerritories.Core").PatchAll();
+                new Harmony(Settings.AirTerritoriesMod.HarmonyId).PatchAll();
             }
             catch (Exception ex)
             {
