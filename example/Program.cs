@@ -59,7 +59,7 @@ for (string line; (line = Console.ReadLine()) != null && line.Trim() != "quit";)
                 dialog = null;
             break;
         case "wait":
-            for (int i = 0; i < (int)(float.Parse(a[1]) * 60000); i++)
+            for (int i = 0; i < (int)(float.Parse(a[1]) * GenDate.TicksPerDay); i++)
                 Find.TickManager.DoSingleTick();
             Console.WriteLine($"Tick {Find.TickManager.TicksGame}");
             break;

@@ -7,6 +7,7 @@
 using System.Collections.Generic;
 using AirTerritories.Data;
 using AirTerritories.Settings;
+using RimWorld;
 using Verse;
 
 namespace AirTerritories.Components
@@ -70,7 +71,7 @@ namespace AirTerritories.Components
             }
 
             // 60000 ticks per in-game day, so 2.5 days becomes 150000 ticks.
-            int durationTicks = (int)(settings.passDurationDays * 60000f);
+            int durationTicks = (int)(settings.passDurationDays * GenDate.TicksPerDay);
             int tick = Find.TickManager.TicksGame;
             // A running permit is extended from its current expiry, otherwise from now; e.g.
             // expiry 100000, now 40000 and a duration of 60000 gives 160000.

@@ -198,6 +198,11 @@ namespace RimWorld
 
     public enum FactionRelationKind { Hostile, Neutral, Ally }
 
+    public static class GenDate
+    {
+        public const int TicksPerDay = 60000;
+    }
+
     public class FactionDef : Def
     {
         public TechLevel techLevel;
