@@ -89,12 +89,10 @@ namespace AirTerritories
                     return;
                 }
 
-                int start = startTile;
-                int end = endTile;
                 // Cleared before probing, so the tool is inert afterwards even when the probe
                 // fails; another probe needs the debug action run again.
                 waitingForSecondPoint = false;
-                TryProbeLine(start, end);
+                TryProbeLine(startTile, endTile);
                 startTile = -1;
             });
         }

@@ -214,7 +214,7 @@ namespace AirTerritories.Services
                     continue;
                 }
 
-                if (best == null || (int)faction.def.techLevel > (int)best.def.techLevel)
+                if (best == null || faction.def.techLevel > best.def.techLevel)
                 {
                     best = faction;
                 }
